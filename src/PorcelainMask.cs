@@ -30,7 +30,7 @@ namespace MikuGlider
             var owned = new List<UnityEngine.Object>();
             var upgradeId = new UpgradeID(
                 NumericId,
-                "example.mycopunk.mikuglider");
+                MyPluginInfo.PLUGIN_GUID);
             try
             {
                 var resources = new EmbeddedResources("MikuGlider.PorcelainMask");
@@ -99,7 +99,7 @@ namespace MikuGlider
                 PlayerData.RegisterUpgrade(
                     mask.Upgrade,
                     Global.Instance,
-                    "example.mycopunk.mikuglider");
+                    MyPluginInfo.PLUGIN_GUID);
                 if (PlayerData.GetUpgradeFromID(upgradeId) != (Upgrade)mask.Upgrade)
                 {
                     throw new InvalidOperationException(

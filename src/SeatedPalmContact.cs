@@ -371,6 +371,85 @@ sealed class SeatedPalmContact
         }
     }
 
+    /// <summary>
+    /// Rests the palm on the surface under it. Returns false, with the side released and the pose
+    /// untouched, when the side has no palm data or no surface lies under or near the palm.
+    /// </summary>
+    internal bool Apply(int side, Transform reference, float seated, float deltaTime, float lift)
+    {
+        var h = hands[side];
+        if (h.Hand == null || h.Shoulder == null || h.Elbow == null || supportPoints[side] == null
+            || skinBones[side] == null)
+        { Release(side); return false; }
+        var scale = reference.lossyScale.x;
+        var hand = h.Hand;
+        var forward = h.MiddleBase.position - hand.position;
+        // The side of the palm facing down rests: below the palm (flip, as in PalmNormal) when the
+        // palm's up points up. The normal always points away from the surface.
+        var flip = PalmUp(h).y >= 0;
+        var sign = flip ? 1f : -1f;
+        var normal = PalmUp(h) * sign;
+        var palm = thickness[side, flip ? 0 : 1] * scale;
+        var bottom = PalmBottom(h, normal, palm);
+        var surface = height(bottom, .03f * scale);
+        // Nothing within 3 cm sideways, more than 6 cm below the palm, or more than 32 cm above it
+        // counts as no surface.
+        if (float.IsNegativeInfinity(surface) || bottom.y - surface > .06f * scale
+            || surface - bottom.y > .32f * scale)
+        { Release(side); return false; }
+        // Taking over from the caller's lift keeps the hand from dropping when contact starts.
+        if (!active[side]) lifts[side] = lift;
+        activation[side] = Mathf.Lerp(activation[side], seated, 1 - Mathf.Exp(-deltaTime * 6f));
+        active[side] = true;
+        UpdateMatrices(side);
+        var fitted = PalmNormal(side, hand.position, forward, normal, flip);
+        var heading = Vector3.ProjectOnPlane(forward, Vector3.up);
+        if (heading.sqrMagnitude < 1e-8f) heading = Vector3.ProjectOnPlane(reference.forward, Vector3.up);
+        var before = hand.rotation;
+        FitHandSupport(side, hand, heading.normalized, scale, Mathf.Clamp(seated, .1f, 1f), deltaTime);
+        // The palm plane, fitted before the support turn, is carried through it and then tilted
+        // toward the surface's slope by at most 25 degrees, eased.
+        fitted = hand.rotation * Quaternion.Inverse(before) * fitted;
+        var target = Quaternion.RotateTowards(Quaternion.identity,
+            Quaternion.FromToRotation(fitted, SurfaceNormal(bottom, .03f * scale)), 25);
+        tilt[side] = Quaternion.Slerp(tilt[side], target, 1 - Mathf.Exp(-deltaTime * 10f));
+        hand.rotation = tilt[side] * hand.rotation;
+        bottom = PalmBottom(h, PalmUp(h) * sign, palm);
+        var under = height(bottom, .01f * scale);
+        if (!float.IsNegativeInfinity(under)) surface = under;
+        // The palm rises out of the surface at once; the pull down onto it grows with activation
+        // and eases in, about 18% of the gap per frame at 60 fps.
+        var required = surface + PalmPadding * scale - bottom.y;
+        required = Mathf.Max(required, required * activation[side]);
+        lifts[side] = Mathf.Max(required, Mathf.Lerp(lifts[side], required, 1 - Mathf.Exp(-deltaTime * 12f)));
+        SeatedHandClearance.MoveWrist(h.Shoulder, h.Elbow, hand, hand.position + Vector3.up * lifts[side]);
+        return true;
+    }
+
+    static Vector3 PalmUp(HandBones h) => Vector3.Cross(h.IndexBase.position - h.PinkyBase.position,
+        h.MiddleBase.position - h.Hand.position).normalized;
+
+    /// <summary>
+    /// The palm centre, halfway to the middle knuckle on the hand bone's plane, moved out by the
+    /// palm thickness on the resting side.
+    /// </summary>
+    static Vector3 PalmBottom(HandBones h, Vector3 normal, float palm)
+    {
+        var centre = Vector3.Lerp(h.Hand.position, h.MiddleBase.position, .5f);
+        return centre - normal * (Vector3.Dot(centre - h.Hand.position, normal) + palm);
+    }
+
+    Vector3 SurfaceNormal(Vector3 point, float step)
+    {
+        var left = height(point - Vector3.right * step, 0);
+        var right = height(point + Vector3.right * step, 0);
+        var back = height(point - Vector3.forward * step, 0);
+        var front = height(point + Vector3.forward * step, 0);
+        // Off the surface a height is negative infinity, and so is the sum.
+        return float.IsInfinity(left + right + back + front) ? Vector3.up
+            : new Vector3(left - right, 2 * step, back - front).normalized;
+    }
+
     float Overlap(int side, Sample sample, float padding) { var p = Position(side, sample); return height(p, 0) + padding - p.y; }
 
     Vector3 PalmNormal(int side, Vector3 origin, Vector3 forward, Vector3 normal, bool flip)

@@ -66,7 +66,7 @@ namespace MikuGlider
         /// </summary>
         internal UpgradeID UpgradeId
         {
-            get { return new UpgradeID(NumericId, "example.mycopunk.mikuglider"); }
+            get { return new UpgradeID(NumericId, MyPluginInfo.PLUGIN_GUID); }
         }
 
         /// <summary>
