@@ -57,6 +57,6 @@ internal sealed class GarmentWidthProfile
         if (y >= heights[last]) return widths[last];
         var upper = 1;
         while (heights[upper] < y) upper++;
-        return widths[upper];
+        return Mathf.Lerp(widths[upper - 1], widths[upper], Mathf.InverseLerp(heights[upper - 1], heights[upper], y));
     }
 }

@@ -47,7 +47,7 @@ internal sealed class HairSpringSolver
     internal static bool ShouldSimulate(HairAnimationState state, bool flying) =>
         !flying && state == HairAnimationState.Idle;
 
-    internal void Invalidate() { }
+    internal void Invalidate() => valid = false;
 
     internal void Step(Vector3[] authoredPositions, SimulationCapsule[] colliders, float deltaTime, float scale)
     {
@@ -92,7 +92,7 @@ internal sealed class HairSpringSolver
             foreach (var capsule in colliders)
             {
                 var padded = new SimulationCapsule(capsule.Start, capsule.End, capsule.Radius + margin, capsule.EndRadius + margin);
-                if (false)
+                if (padded.Penetration(position) > 0f)
                     position = padded.ProjectOutside(position, authoredPositions[i]);
             }
             Positions[i] = position;
