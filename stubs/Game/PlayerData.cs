@@ -62,6 +62,7 @@ public class PlayerData
         if ((flags & UnlockFlags.Equip) != 0) profile.Equip(owner, instance);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SaveData(bool force)
     {
         var profile = Instance ?? throw new InvalidOperationException("No profile is loaded.");

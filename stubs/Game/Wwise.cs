@@ -1,6 +1,6 @@
 // Stand-in for the Wwise Unity integration's audio input (AkAudioInputManager, AkAudioFormat, AkChannelConfig,
 // AkUnitySoundEngine.StopPlayingID). A posted input gets a fresh playing id, its format callback is called once at
-// once (on a format preset to 48 kHz mono), and a hidden pump behaviour then pulls, each frame, as many 1024-sample
+// once (on a blank format that the callback fills in), and a hidden pump behaviour then pulls, each frame, as many 1024-sample
 // buffers per channel as Time.deltaTime at the chosen rate requires, until the callback returns false or the id is
 // stopped. Nothing reaches a sound device; the host reads each input back through Posted / Find.
 using System.Collections.Generic;
@@ -15,8 +15,8 @@ public sealed class AkChannelConfig
 
 public sealed class AkAudioFormat
 {
-    public AkChannelConfig channelConfig { get; } = new AkChannelConfig { uNumChannels = 1, eConfigType = 1, uChannelMask = 4 };
-    public uint uSampleRate { get; set; } = 48000;
+    public AkChannelConfig channelConfig { get; } = new AkChannelConfig();
+    public uint uSampleRate { get; set; }
 }
 
 public static class AkAudioInputManager
