@@ -54,7 +54,6 @@ namespace Animancer
         }
 
         public float TargetWeight => fading ? fadeTo : weight;
-        public bool IsFading => fading && Weight != fadeTo;
 
         public void StartFade(float targetWeight, float fadeDuration)
         {

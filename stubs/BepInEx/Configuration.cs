@@ -14,7 +14,6 @@ namespace BepInEx.Configuration
         public string Section { get; }
         public string Key { get; }
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
-        public override string ToString() => Section + "." + Key;
     }
 
     public abstract class ConfigEntryBase

@@ -4,7 +4,6 @@ using System;
 [Flags]
 public enum ModFlags
 {
-    None = 0,
     ClientSideOnly = 1,
 }
 

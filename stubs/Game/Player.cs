@@ -51,14 +51,6 @@ namespace Pigeon.Movement
             if (gear is Gun gun) gun.IsGunHeld = true;
         }
 
-        // The profile's equipped skins for this character (and shared cosmetics) become the active skins.
-        public void LoadEquippedSkins()
-        {
-            ActiveSkins.Clear();
-            var equipped = new PlayerData.EquippedSkinEnumerator(Character);
-            while (equipped.MoveNext()) ActiveSkins.Add(new SkinInstance(equipped.Upgrade.Upgrade.NumberID));
-        }
-
         public T FindSkinProperty<T>() where T : UpgradeProperty
         {
             foreach (var skin in ActiveSkins)
@@ -96,15 +88,6 @@ namespace Pigeon.Movement
             }
             foreach (var gear in Gear)
                 if (gear is Wingsuit wingsuit) wingsuit.OnSkinsApplied();
-        }
-
-        // The materials players may recolour: what the applied skin properties hand out.
-        public void CollectSkinMaterials(List<Material> materials, Range<int>? range = null)
-        {
-            int index = 0;
-            foreach (var (property, _, gear, _) in appliedSkins)
-                if (property is ISkinMaterialProperty skinMaterials) skinMaterials.AddInstancesToList(gear, this, materials, range, ref index);
-                else property.AddModifiableMaterials(gear, this, materials);
         }
 
         private void Update()
@@ -264,18 +247,18 @@ namespace Pigeon.Movement
         }
 
         private ThirdPersonData[] thirdPersonData;
+#pragma warning disable CS0169, CS0414 // read by the plug-in through reflection
         private float thirdPersonScaleMultiplier = 1f;
         private bool isGunHeld;
         private Transform mag1Model;
+#pragma warning restore CS0169, CS0414
 
         public Transform GunModel, MagModel;
         public Renderer[] SkinRenderers;
         public IGear Prefab;
         // Host setters for the private data (indexed by Character.Index).
         public ThirdPersonData[] ThirdPersonDataList { get => thirdPersonData; set => thirdPersonData = value; }
-        public float ThirdPersonScaleMultiplier { get => thirdPersonScaleMultiplier; set => thirdPersonScaleMultiplier = value; }
         public bool IsGunHeld { get => isGunHeld; set => isGunHeld = value; }
-        public Transform Mag1Model { get => mag1Model; set => mag1Model = value; }
     }
 
     public class Wingsuit : MonoBehaviour, IGear

@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 public class PlayerData
 {
     [Flags]
-    public enum UnlockFlags { None = 0, Collect = 1, Equip = 2, CollectAndEquip = Collect | Equip }
+    public enum UnlockFlags { Collect = 1, Equip = 2, CollectAndEquip = Collect | Equip }
 
     private static IDictionary<UpgradeID, Upgrade> upgradeIDs = new Dictionary<UpgradeID, Upgrade>();
     private static readonly List<Action> registerUpgradesCallbacks = new();

@@ -51,12 +51,14 @@ namespace Pigeon.Movement
         public static Vector3 Position, Forward;
         public static Quaternion Rotation = Quaternion.identity;
 
+#pragma warning disable CS0414, CS0649 // read by the plug-in through reflection
         private static int thirdPersonObstructionMask = 1;
         // Camera rotation in the body's space, before pitch.
         private Quaternion globalRotation = Quaternion.identity;
         private Vector3 addPosition;
         private float orbitDistance = 3f, minOrbitDistance = 1.5f, maxOrbitDistance = 6f, minYPosition = 1.5f;
         private bool isAiming;
+#pragma warning restore CS0414, CS0649
         private float pitch;
         private Player lockedPlayer;
 
@@ -71,9 +73,7 @@ namespace Pigeon.Movement
         public Vector2 MouseDelta;
         public Transform StaticReticle;
         public RectTransform Reticle;
-        public bool IsAiming { get => isAiming; set => isAiming = value; }
         public float OrbitDistance => orbitDistance;
-        public static int ObstructionMask => thirdPersonObstructionMask;
         public Quaternion XLookRotation => Quaternion.Euler(pitch, 0f, 0f);
 
         private void Awake() => Instance = this;

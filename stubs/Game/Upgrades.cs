@@ -8,7 +8,7 @@ using Pigeon.Movement;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-public enum Rarity { Common, Uncommon, Rare, Epic, Legendary }
+public enum Rarity { Common, Uncommon, Rare, Epic }
 
 public enum SkinType { Character, Hat }
 
@@ -38,7 +38,7 @@ public interface IUpgradable
     void RemoveMaterialSkin(IUpgradable prefab, Material material, Player owner);
 }
 
-#pragma warning disable CS0649 // filled from the game's asset data; the plug-in sets them by reflection
+#pragma warning disable CS0649, CS0169 // filled from the game's asset data; the plug-in sets them by reflection
 public class Upgrade : ScriptableObject
 {
     public enum UpgradeFlags { None = 0 }
@@ -55,7 +55,6 @@ public class Upgrade : ScriptableObject
     public int NumberID => id;
     public string Name => _name;
     public Sprite Icon => icon;
-    public CollectionSource Source => collectionSource;
     public IReadOnlyList<UpgradeProperty> Properties => properties;
 
     // Host: what the game's asset data holds for a native upgrade.
@@ -76,7 +75,7 @@ public class Upgrade : ScriptableObject
         return null;
     }
 }
-#pragma warning restore CS0649
+#pragma warning restore CS0649, CS0169
 
 public class SkinUpgrade : Upgrade
 {
@@ -146,12 +145,6 @@ public struct Range<T>
 {
     public T min;
     public T max;
-
-    public Range(T min, T max)
-    {
-        this.min = min;
-        this.max = max;
-    }
 }
 
 // A hat: one instance per player, built from hatPrefab under the given parent (the rig's HatBone, else its HeadBone).

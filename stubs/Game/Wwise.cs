@@ -49,8 +49,6 @@ public static class AkAudioInputManager
 
     public static IReadOnlyList<AudioInput> Posted => posted;
     public static AudioInput Find(uint playingId) => posted.Find(input => input.PlayingId == playingId);
-    public static long SamplesPulled(uint playingId) => Find(playingId)?.SamplesPulled ?? 0;
-    public static bool IsPlaying(uint playingId) => Find(playingId)?.IsPlaying ?? false;
 
     public static uint PostAudioInputEvent(string akEventName, GameObject gameObject, AudioSamplesDelegate sampleDelegate,
         AudioFormatDelegate formatDelegate = null)

@@ -12,7 +12,6 @@ namespace UnityEngine
         int m_Layer;
         Transform m_Transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, typeof(Transform), true, 0, "Untagged") { }
 
         public GameObject(string name, params Type[] components)
@@ -32,9 +31,7 @@ namespace UnityEngine
         }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
         public string tag { get; set; }
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public int layer
         {
@@ -108,12 +105,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in m_Components) if (type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -147,8 +138,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -160,14 +149,6 @@ namespace UnityEngine
             if (!includeInactive && !go.activeInHierarchy) return;
             foreach (var c in go.m_Components) if (c is T t) results.Add(t);
             foreach (var child in go.m_Transform.m_Children) Collect(child.gameObject, includeInactive, results);
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (var t = m_Transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                    foreach (var c in t.gameObject.m_Components) if (c is T found) return found;
-            return default;
         }
 
         // ---- hierarchy helpers ----

@@ -1,5 +1,5 @@
 // Stand-in for the Input System package's Key, Keyboard and KeyControl (UnityEngine.InputSystem). The host sets
-// Keyboard.current and calls Press(key) (a host hook); the key then reports wasPressedThisFrame and isPressed until the
+// Keyboard.current and calls Press(key) (a host hook); the key then reports wasPressedThisFrame until the
 // end of the next EngineLoop.Step.
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,6 @@ namespace UnityEngine.InputSystem
 
         public Key keyCode { get; }
         public bool wasPressedThisFrame => m_Pressed;
-        public bool isPressed => m_Pressed;
     }
 
     public class Keyboard

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Shader, Material and MaterialPropertyBlock. Shader.Find returns only shaders the host has
-// registered (Shader.Register, a host hook), else null. Materials keep their textures, texture scales and offsets,
-// floats, colours, vectors, keywords, tags and render queue and hand them back; nothing is rendered.
+// registered (Shader.Register, a host hook), else null. Materials keep the textures, floats, colours, texture
+// scales and offsets (all seen by HasProperty), keywords, tags and render queue set on them; nothing is rendered.
 using System;
 using System.Collections.Generic;
 
@@ -42,14 +42,6 @@ namespace UnityEngine
         public bool isEmpty => m_Values.Count == 0;
         public void Clear() => m_Values.Clear();
         internal void CopyFrom(MaterialPropertyBlock other) { foreach (var pair in other.m_Values) m_Values[pair.Key] = pair.Value; }
-        public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
-        public void SetTexture(string name, Texture value) => m_Values[name] = value;
-        public float GetFloat(string name) => m_Values.Get(name, 0f);
-        public Color GetColor(string name) => m_Values.Get(name, default(Color));
-        public Vector4 GetVector(string name) => m_Values.Get(name, default(Vector4));
-        public Texture GetTexture(string name) => m_Values.Get<Texture>(name, null);
     }
 
     public class Material : Object
@@ -93,8 +85,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public Shader shader { get => m_Shader; set => m_Shader = value; }
-
         // -1 (the default) means "the shader's queue".
         public int renderQueue
         {
@@ -102,26 +92,16 @@ namespace UnityEngine
             set => m_RenderQueue = value;
         }
 
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-
         public void SetFloat(string name, float value) => m_Values[name] = value;
-        public void SetInt(string name, int value) => m_Values[name] = (float)value;
         public void SetColor(string name, Color value) => m_Values[name] = value;
-        public void SetVector(string name, Vector4 value) => m_Values[name] = value;
         public void SetTexture(string name, Texture value) => m_Values[name] = value;
         public float GetFloat(string name) => m_Values.Get(name, 0f);
-        public int GetInt(string name) => (int)m_Values.Get(name, 0f);
-        public Color GetColor(string name) => m_Values.Get(name, default(Color));
-        public Vector4 GetVector(string name) => m_Values.Get(name, default(Vector4));
         public Texture GetTexture(string name) => m_Values.Get<Texture>(name, null);
         // Unity asks the shader; the stand-in's shaders declare no properties, so this reports what was set.
         public bool HasProperty(string name) => m_Values.ContainsKey(name) || m_Scales.ContainsKey(name) || m_Offsets.ContainsKey(name);
 
         public void SetTextureScale(string name, Vector2 value) => m_Scales[name] = value;
         public void SetTextureOffset(string name, Vector2 value) => m_Offsets[name] = value;
-        public Vector2 GetTextureScale(string name) => m_Scales.TryGetValue(name, out var v) ? v : Vector2.one;
-        public Vector2 GetTextureOffset(string name) => m_Offsets.TryGetValue(name, out var v) ? v : Vector2.zero;
 
         public string[] shaderKeywords
         {
@@ -131,14 +111,11 @@ namespace UnityEngine
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         public void SetOverrideTag(string tag, string val)
         {
             if (string.IsNullOrEmpty(val)) m_Tags.Remove(tag);
             else m_Tags[tag] = val;
         }
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => m_Tags.TryGetValue(tag, out var v) ? v : defaultValue;
     }
 }

@@ -32,7 +32,6 @@ namespace UnityEngine
         public int vertexCount => m_Vertices.Length;
         public int blendShapeCount => m_Shapes.Count;
 
-        public void MarkDynamic() { }
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         T[] Read<T>(T[] data, string what)
@@ -77,17 +76,11 @@ namespace UnityEngine
         static void Resize<T>(ref T[] array, int n) { if (array.Length > 0) Array.Resize(ref array, n); }
 
         public Vector3[] normals { get => Read(m_Normals, "normals"); set { value ??= Array.Empty<Vector3>(); if (Fits(value.Length, "normals")) m_Normals = (Vector3[])value.Clone(); } }
-        public Vector4[] tangents { get => Read(m_Tangents, "tangents"); set { value ??= Array.Empty<Vector4>(); if (Fits(value.Length, "tangents")) m_Tangents = (Vector4[])value.Clone(); } }
         public BoneWeight[] boneWeights { get => Read(m_BoneWeights, "bone weights"); set { value ??= Array.Empty<BoneWeight>(); if (Fits(value.Length, "boneWeights")) m_BoneWeights = (BoneWeight[])value.Clone(); } }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = value == null ? Array.Empty<Matrix4x4>() : (Matrix4x4[])value.Clone(); }
         public Vector2[] uv { get => Read(m_UVs[0] ?? Array.Empty<Vector2>(), "uv"); set => SetUVs(0, value); }
 
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(this.vertices); }
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(this.normals); }
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(Read(m_UVs[channel] ?? Array.Empty<Vector2>(), "uv")); }
-        public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs.ToArray());
 
         public void SetUVs(int channel, Vector2[] uvs)
         {
@@ -151,8 +144,6 @@ namespace UnityEngine
                 while (m_SubMeshes.Count < value) m_SubMeshes.Add(new SubMeshDescriptor(IndexCount, 0));
             }
         }
-
-        public SubMeshDescriptor GetSubMesh(int index) { CheckSubMesh(index); return m_SubMeshes[index]; }
 
         public void SetSubMeshes(SubMeshDescriptor[] desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
         {
@@ -275,17 +266,6 @@ namespace UnityEngine
             }
         }
 
-        public void RecalculateNormals()
-        {
-            var sums = new Vector3[vertexCount];
-            foreach (var (a, b, c) in Triangles())
-            {
-                var n = Vector3.Cross(m_Vertices[b] - m_Vertices[a], m_Vertices[c] - m_Vertices[a]);
-                sums[a] += n; sums[b] += n; sums[c] += n;
-            }
-            m_Normals = Array.ConvertAll(sums, n => n.normalized);
-        }
-
         public void RecalculateTangents()
         {
             int n = vertexCount;
@@ -348,26 +328,7 @@ namespace UnityEngine
             m_Shapes[index] = new BlendShape { name = shapeName, frames = frames };
         }
 
-        public void ClearBlendShapes() => m_Shapes.Clear();
         public string GetBlendShapeName(int shapeIndex) => m_Shapes[shapeIndex].name;
         public int GetBlendShapeIndex(string blendShapeName) => m_Shapes.FindIndex(s => s.name == blendShapeName);
-        public int GetBlendShapeFrameCount(int shapeIndex) => m_Shapes[shapeIndex].frames.Length;
-        public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) => m_Shapes[shapeIndex].frames[frameIndex].weight;
-
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            var frame = m_Shapes[shapeIndex].frames[frameIndex];
-            Fill(frame.vertices, deltaVertices);
-            Fill(frame.normals, deltaNormals);
-            Fill(frame.tangents, deltaTangents);
-        }
-
-        void Fill(Vector3[] source, Vector3[] target)
-        {
-            if (target == null) return;
-            if (target.Length != vertexCount) throw new ArgumentException("Mesh.GetBlendShapeFrameVertices: the arrays must have vertexCount (" + vertexCount + ") elements.");
-            if (source != null) source.CopyTo(target, 0);
-            else Array.Clear(target);
-        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Object, ScriptableObject and HideFlags: names, instance ids, Instantiate (deep copies of meshes,
+// Stand-in for Unity's Object, ScriptableObject and HideFlags: names, Instantiate (deep copies of meshes,
 // materials and GameObject hierarchies), Destroy (deferred to the end of the current EngineLoop.Step, else immediate)
 // and Unity's null semantics (a destroyed object equals null and converts to false).
 using System;
@@ -12,8 +12,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
     }
 
     public class Object
@@ -25,7 +24,6 @@ namespace UnityEngine
 
         public string name { get => GetName(); set => SetName(value); }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_InstanceID;
 
         internal virtual string GetName() => m_Name;
         internal virtual void SetName(string value) => m_Name = value ?? "";
@@ -51,12 +49,6 @@ namespace UnityEngine
         // ---- Instantiate ----
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, true, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            Clone(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Clone(original, parent, true, position, rotation);
 
         static T Clone<T>(T original, Transform parent, bool stays, Vector3? position, Quaternion? rotation) where T : Object
         {

@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Bone2 = 2, Bone4 = 4 }
 
     public class Renderer : Component
     {
@@ -101,22 +101,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh m_Instance;
-
         public Mesh sharedMesh { get; set; }
-
-        // Like Unity, the first read makes a copy of the shared mesh that this filter then owns.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh == null || ReferenceEquals(sharedMesh, m_Instance)) return sharedMesh;
-                m_Instance = Instantiate(sharedMesh);
-                m_Instance.name = sharedMesh.name + " Instance";
-                return sharedMesh = m_Instance;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public sealed class CanvasRenderer : Component { }

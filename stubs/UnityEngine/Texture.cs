@@ -4,9 +4,9 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, BGRA32 = 14 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public class Texture : Object
     {
@@ -25,7 +25,6 @@ namespace UnityEngine
         readonly bool m_MipChain;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -61,8 +60,6 @@ namespace UnityEngine
             if (data == null) throw new ArgumentNullException(nameof(data));
             m_Data = (byte[])data.Clone();
         }
-
-        public byte[] GetRawTextureData() => (byte[])m_Data.Clone();
     }
 
     public sealed class Sprite : Object

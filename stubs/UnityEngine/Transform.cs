@@ -35,8 +35,6 @@ namespace UnityEngine
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => ScaleOf(localToWorldMatrix, rotation);
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
         public Matrix4x4 localToWorldMatrix
@@ -55,10 +53,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
-        public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
 
         // The scale left in a matrix once the rotation r is taken out (Unity's lossy scale).
         static Vector3 ScaleOf(Matrix4x4 m, Quaternion r)
@@ -69,21 +63,9 @@ namespace UnityEngine
 
         // ---- hierarchy ----
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
-        public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this);
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_Parent == null) return;
-            var siblings = m_Parent.m_Children;
-            siblings.Remove(this);
-            siblings.Insert(Mathf.Clamp(index, 0, siblings.Count), this);
-        }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -124,11 +106,6 @@ namespace UnityEngine
                 current = next;
             }
             return current;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (var child in m_Children.ToArray()) child.SetParent(null, true);
         }
 
         internal void AttachRaw(Transform parent)

@@ -1,5 +1,5 @@
-// Stand-in for uGUI's Graphic and Image (UnityEngine.UI): components that keep their colour, raycast target and
-// sprite. Nothing is drawn.
+// Stand-in for uGUI's Graphic and Image (UnityEngine.UI): components that keep their colour and raycast target.
+// Nothing is drawn.
 namespace UnityEngine.UI
 {
     public abstract class Graphic : MonoBehaviour
@@ -8,8 +8,5 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class Image : Graphic { }
 }
