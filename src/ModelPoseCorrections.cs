@@ -140,7 +140,11 @@ namespace MikuGlider
                 if (pose.gripAnchor != null && (modelBones.Length <= 3 || modelBones[3] == null ||
                     modelBones[3].name != pose.gripAnchor.name))
                     throw new InvalidOperationException("Grip anchor skeleton differs: " + correction.key);
-                if (pose.gripAnchor?.followArm == true && modelBones[0] == null)
+                // The hand must hang under the arm root through listed bones, so CreateGripBones
+                // copies it with the arm.
+                Transform link = pose.gripAnchor?.followArm == true ? modelBones[pose.gripAnchor.bone] : null;
+                while (link != null && link != modelBones[0]) link = Array.IndexOf(modelBones, link.parent) >= 0 ? link.parent : null;
+                if (pose.gripAnchor?.followArm == true && (modelBones[0] == null || link == null))
                     throw new InvalidOperationException("Grip anchor requires an arm root: " + correction.key);
                 foreach (PoseShapeDriver driver in pose.drivers)
                     if (driver == null || driver.bone < 0 || driver.bone >= modelBones.Length || modelBones[driver.bone] == null ||

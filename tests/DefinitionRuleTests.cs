@@ -52,7 +52,7 @@ public class DefinitionRuleTests
     }
 
     // Three vertices of one triangle, all on bone 0, with the given number of bind poses.
-    static Mesh Skinned(string name, int bones)
+    internal static Mesh Skinned(string name, int bones)
     {
         var mesh = new Mesh { name = name, vertices = [Vector3.zero, Vector3.right, Vector3.up] };
         mesh.bindposes = Array.ConvertAll(new int[bones], i => Matrix4x4.Translate(new Vector3(0, -i * .1f, 0)));
@@ -125,7 +125,7 @@ public class DefinitionRuleTests
             c => Rotation(c).contactRotation = Quaternion.identity);
     }
 
-    static MeshCorrection Grip(Mesh mesh)
+    internal static MeshCorrection Grip(Mesh mesh)
     {
         var right = mesh.bindposes.Length == 28;
         var correction = Body(mesh);

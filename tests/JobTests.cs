@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using MikuGlider.Example;
+using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -106,6 +107,28 @@ public class JobTests
         var h = Run(3);
         Assert.Matches(@"MikuManual:elbow bend [1-9].*MikuManual:gun hold [1-9].*grip bones [1-9]", h.Get(12, "Body"));
         Assert.Matches(@"MikuManual:grip [1-9].*grip bones 28", h.Get(12, "Arm_R"));
+
+        // A follow-arm grip on a rig whose hand does not hang under the arm root through listed bones: no frame throws.
+        var mesh = DefinitionRuleTests.Skinned("MikuGlider.arm-right", 28);
+        var correction = DefinitionRuleTests.Grip(mesh);
+        mesh.normals = [Vector3.back, Vector3.back, Vector3.back];
+        (correction.poses[0].drivers[0].name, correction.poses[0].boneRotations) = ("jnt_R_hand_01", []);
+        var arm = new GameObject("Loose arm").AddComponent<SkinnedMeshRenderer>();
+        var bones = Enumerable.Range(0, 28).Select(i => new GameObject(i == 2 ? "jnt_R_hand_01" : i == 3 ? "jnt_R_handRoot_01" : "bone " + i).transform).ToArray();
+        for (int i = 0; i < 28; i++) bones[i].SetParent(i is 1 or 2 ? bones[i - 1] : arm.transform, false);
+        (arm.sharedMesh, arm.bones) = (mesh, bones);
+        var weapon = new GameObject("Weapon").transform;
+        new GameObject("Grip").transform.SetParent(weapon, false);
+        var exceptions = new List<string>();
+        Action<LogType, string> logged = (type, text) => { if (type == LogType.Exception) exceptions.Add(text); };
+        Debug.Logged += logged;
+        try
+        {
+            ModelPoseCorrections.Attach(arm, new ModelCorrections { meshes = [correction] }, weapon);
+            h.Frame();
+        }
+        finally { Debug.Logged -= logged; UnityEngine.Object.Destroy(arm.gameObject); UnityEngine.Object.Destroy(weapon.gameObject); }
+        Assert.Empty(exceptions);
     }
 
     [Fact]
