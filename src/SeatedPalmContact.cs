@@ -80,7 +80,7 @@ sealed class SeatedPalmContact
         var central = new bool[vertices.Length];
         // This equals palmSide made perpendicular to palmForward, so the test below bounds
         // sideways spread.
-        var palmNormal = Vector3.Cross(palmForward, up).normalized;
+        var palmAcross = Vector3.Cross(palmForward, up).normalized;
         for (var i = 0; i < vertices.Length; i++)
         {
             var offset = vertices[i] - wrist;
@@ -89,7 +89,7 @@ sealed class SeatedPalmContact
             // lies within the palm box.
             central[i] = weights[i].boneIndex0 == hi && along >= -palmLength * .1f
                 && along <= palmLength * 1.3f
-                && Mathf.Abs(Vector3.Dot(offset, palmNormal)) <= palmWidth * .82f
+                && Mathf.Abs(Vector3.Dot(offset, palmAcross)) <= palmWidth * .82f
                 && Mathf.Abs(Vector3.Dot(offset, up)) <= palmWidth * .5f;
         }
         var supportVertices = new HashSet<Vector3>();
@@ -173,8 +173,7 @@ sealed class SeatedPalmContact
                     + (indices.Contains(weight.boneIndex3) ? weight.weight3 : 0f);
                 // Vertices are merged on a .003 grid. Example: x = .0101 → 3.37 → cell 3.
                 if (influence < .5f || !keys.Add(Vector3Int.RoundToInt(vertices[i] / .003f))) continue;
-                weight = preparedWeights[i];
-                fingerSamples[side, finger].Add(new() { vertex = preparedVertices[i], weight = weight });
+                fingerSamples[side, finger].Add(new() { vertex = preparedVertices[i], weight = preparedWeights[i] });
             }
         }
         var supportPointCount = samples[side].Count;
@@ -240,16 +239,16 @@ sealed class SeatedPalmContact
             foreach (var sample in fingerSamples[side, finger])
                 destination[count++] = Position(side, sample) - pivot;
         var lateral = Vector3.Cross(heading, Vector3.up);
-        var return_ = .0015f * scale;
-        var ideal = float.PositiveInfinity;
+        var tolerance = .0015f * scale;
+        var savedGap = float.PositiveInfinity;
         // Near full activation, the previous pitch and roll are kept whenever they still fit
         // within the tolerance. This skips the search and holds the pose steady.
         if (activation[side] > .8f)
         {
             var saved = Quaternion.AngleAxis(supportRoll[side], heading)
                 * Quaternion.AngleAxis(supportPitch[side], lateral);
-            ideal = SupportGap(side, pivot, saved, scale);
-            if (ideal <= return_)
+            savedGap = SupportGap(side, pivot, saved, scale);
+            if (savedGap <= tolerance)
             {
                 hand.rotation = saved * hand.rotation;
                 return;
@@ -259,7 +258,7 @@ sealed class SeatedPalmContact
         var pitch = 0f;
         var roll = 0f;
         var current = SupportGap(side, pivot, Quaternion.identity, scale);
-        if (current > return_ && !float.IsPositiveInfinity(current))
+        if (current > tolerance && !float.IsPositiveInfinity(current))
         {
             // Coarse pitch steps of 15 × contact degrees, at most four. Once a step gets within
             // tolerance, four halvings narrow the result to a sixteenth of a step, about 0.94°
@@ -272,13 +271,13 @@ sealed class SeatedPalmContact
                 if (gap >= current) continue;
                 current = gap;
                 pitch = value;
-                if (gap <= return_)
+                if (gap <= tolerance)
                 {
                     var low = value - step;
                     for (var j = 0; j < 4; j++)
                     {
                         var middle = (low + pitch) * .5f;
-                        if (SupportGap(side, pivot, Quaternion.AngleAxis(middle, lateral), scale) > return_)
+                        if (SupportGap(side, pivot, Quaternion.AngleAxis(middle, lateral), scale) > tolerance)
                             low = middle;
                         else
                             pitch = middle;
@@ -286,35 +285,35 @@ sealed class SeatedPalmContact
                     break;
                 }
             }
-            var forward = Quaternion.AngleAxis(pitch, lateral);
+            var pitched = Quaternion.AngleAxis(pitch, lateral);
             // Roll is tried at ±9 and ±18 × contact degrees. A roll is taken only when it beats
             // the current gap by more than .0005 × scale, so tiny gains don't flip the roll sign.
-            for (var i = 1; current > return_ && i <= 2; i++)
+            for (var i = 1; current > tolerance && i <= 2; i++)
             {
                 var value = i * 9 * contact;
                 for (var sign = -1; sign <= 1; sign += 2)
                 {
-                    var roll_ = sign * value;
-                    var gap = SupportGap(side, pivot, Quaternion.AngleAxis(roll_, heading) * forward, scale);
+                    var candidateRoll = sign * value;
+                    var gap = SupportGap(side, pivot, Quaternion.AngleAxis(candidateRoll, heading) * pitched, scale);
                     if (gap + .0005f * scale >= current) continue;
                     current = gap;
-                    roll = roll_;
+                    roll = candidateRoll;
                 }
             }
         }
         // Saved angles win unless the new search is better by more than the tolerance. This keeps
         // the target from jumping between nearly equal fits.
-        if (!float.IsPositiveInfinity(ideal) && ideal <= current + return_)
+        if (!float.IsPositiveInfinity(savedGap) && savedGap <= current + tolerance)
         { pitch = supportPitch[side]; roll = supportRoll[side]; }
 
         // Pitch and roll are eased toward the target and then capped per frame. At dt = 1/60,
         // attack ≈ .23, and the cap falls from 3.3 to 0.37 units as activation goes from 0 to 1.
         // These units are degrees, because AngleAxis takes degrees.
         var attack = 1 - Mathf.Exp(-dt * 16f);
-        var maxRadians = Mathf.Lerp(200f, 22f, activation[side]) * dt;
-        var current_ = new Vector2(supportPitch[side], supportRoll[side]);
-        var target = Vector2.Lerp(current_, new(pitch, roll), attack);
-        var next = Vector2.MoveTowards(current_, target, maxRadians);
+        var maxDegrees = Mathf.Lerp(200f, 22f, activation[side]) * dt;
+        var currentAngles = new Vector2(supportPitch[side], supportRoll[side]);
+        var target = Vector2.Lerp(currentAngles, new(pitch, roll), attack);
+        var next = Vector2.MoveTowards(currentAngles, target, maxDegrees);
         supportPitch[side] = next.x;
         supportRoll[side] = next.y;
         // This is a world-space turn applied before the hand's current rotation, so it adds to the
@@ -333,7 +332,7 @@ sealed class SeatedPalmContact
     {
         var points = supportPoints[side];
         var palm = float.NegativeInfinity;
-        var fingers = float.NegativeInfinity;
+        var deepest = float.NegativeInfinity;
         var supportSamples = palmSupportCount[side];
         var palmSamples = samples[side].Count;
         var matrix = Matrix4x4.TRS(pivot, rotation, Vector3.one);
@@ -342,9 +341,9 @@ sealed class SeatedPalmContact
             var world = matrix.MultiplyPoint3x4(points[i]);
             var overlap = height(world, 0) - world.y;
             if (i < supportSamples) palm = Mathf.Max(palm, overlap);
-            fingers = Mathf.Max(fingers, i < palmSamples ? overlap : overlap + .0032000002f * scale);
+            deepest = Mathf.Max(deepest, i < palmSamples ? overlap : overlap + (FingerPadding - PalmPadding) * scale);
         }
-        return float.IsNegativeInfinity(palm) ? float.PositiveInfinity : fingers - palm;
+        return float.IsNegativeInfinity(palm) ? float.PositiveInfinity : deepest - palm;
     }
 
     internal void Settle(int side, Transform reference)
@@ -454,8 +453,8 @@ sealed class SeatedPalmContact
 
     Vector3 PalmNormal(int side, Vector3 origin, Vector3 forward, Vector3 normal, bool flip)
     {
-        var side_ = Vector3.Cross(normal, forward).normalized;
-        forward = Vector3.Cross(side_, normal).normalized;
+        var across = Vector3.Cross(normal, forward).normalized;
+        forward = Vector3.Cross(across, normal).normalized;
         float sa = 0, sb = 0, sc = 0, saa = 0, sbb = 0, sab = 0, sac = 0, sbc = 0;
         var count = 0;
         foreach (var sample in samples[side])
@@ -464,7 +463,7 @@ sealed class SeatedPalmContact
             // above it otherwise.
             if (!sample.central || (flip ? sample.depth >= 0 : sample.depth <= 0)) continue;
             var point = Position(side, sample) - origin;
-            var a = Vector3.Dot(point, side_);
+            var a = Vector3.Dot(point, across);
             var b = Vector3.Dot(point, forward);
             var c = Vector3.Dot(point, normal);
             count++; sa += a; sb += b; sc += c;
@@ -480,7 +479,7 @@ sealed class SeatedPalmContact
         if (Mathf.Abs(det) < 1e-12f) return normal;
         var slopeA = (sac * sbb - sbc * sab) / det;
         var slopeB = (sbc * saa - sac * sab) / det;
-        var next = (normal - side_ * slopeA - forward * slopeB).normalized;
+        var next = (normal - across * slopeA - forward * slopeB).normalized;
         return Vector3.RotateTowards(normal, next, 25 * Mathf.Deg2Rad, 0);
     }
 
