@@ -171,7 +171,7 @@ namespace MikuGlider
             Vector3[] outerVertices = outer != null ? outer.vertices : null;
             int[] outerTriangles = outer != null ? outer.triangles : null;
             List<int>[] outerFacesByHeight = BuildHeightBuckets(outerVertices, outerTriangles);
-            bool[] residueVertices = new bool[vertices.Length];
+            bool[] coveredVertices = new bool[vertices.Length];
             BoneWeight[] weights = mesh.boneWeights;
             Matrix4x4[] bindmats = (Matrix4x4[])bindposes.Clone();
             // The body-bone bindposes come from the source mesh, not the skirt. The sector and hem
@@ -211,7 +211,7 @@ namespace MikuGlider
                 {
                     // Just below the hinge, hand the vertex over from the
                     // pelvis to the two nearest skirt sectors.
-                    float wholeHinge = Mathf.SmoothStep(
+                    float sectorBlend = Mathf.SmoothStep(
                         0f,
                         1f,
                         Mathf.InverseLerp(hinge, hinge - 0.04f, v.y)
@@ -221,19 +221,19 @@ namespace MikuGlider
                         1f
                     ) * Sectors;
                     int first = Mathf.FloorToInt(rawSector) % Sectors;
-                    float texture = rawSector - Mathf.Floor(rawSector);
+                    float fraction = rawSector - Mathf.Floor(rawSector);
                     // The weights sum to 1. The pelvis fades out over the first 4 cm below the
-                    // hinge, and texture splits the rest between this sector and the next.
+                    // hinge, and fraction splits the rest between this sector and the next.
                     weights[i] = new BoneWeight
                     {
                         boneIndex0 = pelvis,
-                        weight0 = 1f - wholeHinge,
+                        weight0 = 1f - sectorBlend,
                         boneIndex1 = firstSector + first,
-                        weight1 = wholeHinge * (1f - texture),
+                        weight1 = sectorBlend * (1f - fraction),
                         boneIndex2 = firstSector + ((first + 1) % Sectors),
-                        weight2 = wholeHinge * texture,
+                        weight2 = sectorBlend * fraction,
                     };
-                    float influence2 = Mathf.SmoothStep(
+                    float hemBlend = Mathf.SmoothStep(
                         0f,
                         1f,
                         Mathf.InverseLerp(
@@ -244,21 +244,21 @@ namespace MikuGlider
                     );
                     // A shape-preserving coat never follows the hem bones.
                     if (coat && preserveCoatShape)
-                        influence2 = 0f;
+                        hemBlend = 0f;
                     // The hem bones take over only once the vertex is fully on the sectors, 4 cm
                     // below the hinge. Before that, the pelvis and sector weights above stay.
-                    if (wholeHinge >= 0.9999f && influence2 > 0f)
+                    if (sectorBlend >= 0.9999f && hemBlend > 0f)
                     {
                         weights[i] = new BoneWeight
                         {
                             boneIndex0 = firstSector + first,
-                            weight0 = (1f - influence2) * (1f - texture),
+                            weight0 = (1f - hemBlend) * (1f - fraction),
                             boneIndex1 = firstSector + ((first + 1) % Sectors),
-                            weight1 = (1f - influence2) * texture,
+                            weight1 = (1f - hemBlend) * fraction,
                             boneIndex2 = firstSector + Sectors + first,
-                            weight2 = influence2 * (1f - texture),
+                            weight2 = hemBlend * (1f - fraction),
                             boneIndex3 = firstSector + Sectors + ((first + 1) % Sectors),
-                            weight3 = influence2 * texture,
+                            weight3 = hemBlend * fraction,
                         };
                     }
                     if (!coat && !preserveCoatShape)
@@ -286,7 +286,7 @@ namespace MikuGlider
                             outerVertices,
                             outerTriangles,
                             outerFaces,
-                            out residueVertices[i]
+                            out coveredVertices[i]
                         );
                         vertices[i] = new Vector3(
                             direction.x * radius,
@@ -296,7 +296,7 @@ namespace MikuGlider
                     }
                 }
             }
-            // This pass must follow the vertex loop, because residueVertices is filled by
+            // This pass must follow the vertex loop, because coveredVertices is filled by
             // FitRadius there.
             if (!coat && outer != null && !preserveCoatShape)
                 for (int submesh = 0; submesh < mesh.subMeshCount; submesh++)
@@ -308,16 +308,16 @@ namespace MikuGlider
                         int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
                         // Drop triangles near the top whose vertices are all
                         // covered by the outer garment.
-                        bool hingeResidue = residueVertices[a]
-                            && residueVertices[b]
-                            && residueVertices[c];
-                        // lowRootCap requires every corner to lie within 10 cm of the skirt top.
+                        bool allCovered = coveredVertices[a]
+                            && coveredVertices[b]
+                            && coveredVertices[c];
+                        // nearTop requires every corner to lie within 10 cm of the skirt top.
                         // Covered triangles lower down are kept.
-                        bool lowRootCap = Mathf.Min(
+                        bool nearTop = Mathf.Min(
                             vertices[a].y,
                             Mathf.Min(vertices[b].y, vertices[c].y)
                         ) > top - 0.10f;
-                        if (hingeResidue && lowRootCap)
+                        if (allCovered && nearTop)
                             continue;
                         retained.Add(a);
                         retained.Add(b);
@@ -565,7 +565,7 @@ namespace MikuGlider
             float leftSide = Mathf.Sign(toFrame.MultiplyPoint3x4(body.LeftThigh.position).x);
             // Max takes the more downward leg, so this reaches 1 only when both legs are raised to
             // near horizontal.
-            float legsDownward = Mathf.SmoothStep(
+            float legsRaised = Mathf.SmoothStep(
                 0f,
                 1f,
                 Mathf.InverseLerp(
@@ -576,7 +576,7 @@ namespace MikuGlider
             );
             // This is 1 when the thighs point almost the same way (dot ≥ 0.8) and 0 when they
             // diverge (dot ≤ 0.2).
-            float bothBentForward = Mathf.SmoothStep(
+            float thighsAligned = Mathf.SmoothStep(
                 0f,
                 1f,
                 Mathf.InverseLerp(
@@ -585,7 +585,7 @@ namespace MikuGlider
                     Vector3.Dot(leftLegAxis, rightLegAxis)
                 )
             );
-            float seatedRotation = legsDownward * bothBentForward;
+            float seated = legsRaised * thighsAligned;
             // This is 0 while the pelvis frame's down stays within about 32° of world down and 1
             // beyond about 70°.
             float rotatedPelvis = Mathf.SmoothStep(
@@ -595,8 +595,8 @@ namespace MikuGlider
             );
             // Seated when both legs are raised together or the pelvis is
             // tilted, but never while flying.
-            seatedRotation = flying ? 0f : Mathf.Max(seatedRotation, rotatedPelvis);
-            SeatedBlend = seatedRotation;
+            seated = flying ? 0f : Mathf.Max(seated, rotatedPelvis);
+            SeatedBlend = seated;
             // Standing when both legs point down.
             StandingBlend = flying ? 0f : Mathf.SmoothStep(
                 0f,
@@ -607,9 +607,9 @@ namespace MikuGlider
                     Mathf.Min(-leftLegAxis.y, -rightLegAxis.y)
                 )
             );
-            // outside reaches 1 once seatedRotation is 0.7, so seated-only effects saturate before
+            // fullySeated reaches 1 once seated is 0.7, so seated-only effects saturate before
             // the seated blend does.
-            float outside = Mathf.SmoothStep(0f, 1f, seatedRotation / 0.7f);
+            float fullySeated = Mathf.SmoothStep(0f, 1f, seated / 0.7f);
             legClearance.UpdateLegs(
                 toFrame.MultiplyPoint3x4(body.LeftThigh.position),
                 leftKnee,
@@ -626,32 +626,32 @@ namespace MikuGlider
                 float right = 1f - left;
                 // The same clearance is passed for both legs. A sector swings only once a leg
                 // passes its flare minus 0.12 rad, and never below 0.25 rad.
-                float leftClearance = flying ? 0.25f
+                float clearance = flying ? 0.25f
                     : Mathf.Max(0.25f, flareAngles[i] - 0.12f);
                 float leftOpening = Opening(
                     leftLegAxis,
                     direction,
-                    leftClearance
+                    clearance
                 );
                 float rightOpening = Opening(
                     rightLegAxis,
                     direction,
-                    leftClearance
+                    clearance
                 );
                 // Take the larger leg opening when standing and the weighted
                 // sum of both when seated.
                 float sharedOpening = Mathf.Lerp(
                     Mathf.Max(leftOpening * left, rightOpening * right),
                     leftOpening * left + rightOpening * right,
-                    seatedRotation
+                    seated
                 );
                 // This caps the swing so the sector direction stays within 0.72π rad of straight
                 // down. Very flared sectors get little or no extra swing.
-                float restOutside = Mathf.Max(0f, Mathf.PI * 0.72f - flareAngles[i]);
+                float maxSwing = Mathf.Max(0f, Mathf.PI * 0.72f - flareAngles[i]);
                 sharedOpening = Mathf.Lerp(
                     sharedOpening,
-                    Mathf.Min(sharedOpening, restOutside),
-                    seatedRotation
+                    Mathf.Min(sharedOpening, maxSwing),
+                    seated
                 );
                 // When seated, open each sector toward the outward flare of
                 // the nearer leg.
@@ -676,16 +676,16 @@ namespace MikuGlider
                     Vector3.Dot(outwardLegAxis.normalized, direction)
                 );
                 // Relief is how far the leg's flare exceeds the sector's, plus 0.04 rad. It is
-                // clamped to the same cap as restOutside.
+                // clamped to the same cap as maxSwing.
                 float chairSideRelief = Mathf.Clamp(
                     legFlare - flareAngles[i] + 0.04f,
                     0f,
-                    restOutside
+                    maxSwing
                 ) * radialSenseWeight;
                 sharedOpening = Mathf.Lerp(
                     sharedOpening,
                     chairSideRelief,
-                    outside
+                    fullySeated
                 );
                 openings[i] = sharedOpening;
             }
@@ -703,7 +703,7 @@ namespace MikuGlider
                         + 2f * openings[i]
                         + openings[(i + 1) % Sectors]
                     ),
-                    outside
+                    fullySeated
                 );
                 // Rotate the sector about its hinge by the opening angle.
                 Vector3 target = Vector3.down * Mathf.Cos(opening)
@@ -716,11 +716,11 @@ namespace MikuGlider
                 Vector3 hangTarget = Quaternion.Inverse(sectors[i].localRotation)
                     * worldDown;
                 // The hem turns at most 15% of the way from its rest direction toward world down,
-                // and only as outside rises.
+                // and only as fullySeated rises.
                 hems[i].localRotation = Quaternion.Slerp(
                     Quaternion.identity,
                     Quaternion.FromToRotation(restDirections[i], hangTarget),
-                    outside * 0.15f
+                    fullySeated * 0.15f
                 );
                 // This is the same offset the hem was bound with, so the hem bindpose stays
                 // consistent.
