@@ -209,7 +209,7 @@ namespace MikuGlider
             if (!animated) return;
             // Marks every descendant of a needed bone. Repeating the sweep bones.Length times lets
             // the marks reach any depth even when a child is listed before its parent.
-            for (int changed = 0; changed < bones.Length; changed++)
+            for (int pass = 0; pass < bones.Length; pass++)
             {
                 for (int child = 0; child < bones.Length; child++)
                 {
@@ -402,40 +402,40 @@ namespace MikuGlider
         internal static Vector3[] CalculateNormalDeltas(Vector3[] basis, Vector3[] target, Vector3[] shading,
             int[] triangles)
         {
-            var area = new Vector3[basis.Length];
-            var compatibility = new Vector3[basis.Length];
+            var basisArea = new Vector3[basis.Length];
+            var targetArea = new Vector3[basis.Length];
             for (int i = 0; i < triangles.Length; i += 3)
             {
                 int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                Vector3 areaA = Vector3.Cross(basis[b] - basis[a], basis[c] - basis[a]);
-                Vector3 areaB = Vector3.Cross(target[b] - target[a], target[c] - target[a]);
-                area[a] += areaA; area[b] += areaA; area[c] += areaA;
-                compatibility[a] += areaB; compatibility[b] += areaB; compatibility[c] += areaB;
+                Vector3 basisFace = Vector3.Cross(basis[b] - basis[a], basis[c] - basis[a]);
+                Vector3 targetFace = Vector3.Cross(target[b] - target[a], target[c] - target[a]);
+                basisArea[a] += basisFace; basisArea[b] += basisFace; basisArea[c] += basisFace;
+                targetArea[a] += targetFace; targetArea[b] += targetFace; targetArea[c] += targetFace;
             }
-            var position = new Dictionary<Vector3Int, List<int>>();
+            var groupsByPosition = new Dictionary<Vector3Int, List<int>>();
             for (int i = 0; i < basis.Length; i++)
             {
                 // Welds on a 1e-6 grid, so 0.1234567 keys as 123457. Positions on either side of a
                 // rounding boundary fall into different groups.
                 Vector3Int key = Vector3Int.RoundToInt(basis[i] * 1000000f);
-                if (!position.TryGetValue(key, out List<int> list)) position.Add(key, list = new List<int>());
+                if (!groupsByPosition.TryGetValue(key, out List<int> list)) groupsByPosition.Add(key, list = new List<int>());
                 list.Add(i);
             }
             var result = new Vector3[basis.Length];
-            foreach (List<int> group in position.Values)
+            foreach (List<int> group in groupsByPosition.Values)
                 foreach (int a in group)
                 {
-                    Vector3 areaA = Vector3.zero, areaB = Vector3.zero;
+                    Vector3 basisSum = Vector3.zero, targetSum = Vector3.zero;
                     foreach (int b in group)
                         if (Vector3.Dot(shading[a], shading[b]) > .999f &&
                             (target[a] - target[b]).sqrMagnitude < 1e-10f)
-                        { areaA += area[b]; areaB += compatibility[b]; }
-                    float lengthA = areaA.magnitude, lengthB = areaB.magnitude;
+                        { basisSum += basisArea[b]; targetSum += targetArea[b]; }
+                    float basisLength = basisSum.magnitude, targetLength = targetSum.magnitude;
                     // Summing every incident face in an irregular game mesh lets quadrupled faces dominate sparse faces,
                     // causing adjacent corners to receive opposing projections. Preserve the authored polarity from the
                     // compatible area alone and use only the basis area as a unit direction.
-                    if (lengthA > 1e-12f && lengthB > 1e-12f)
-                        result[a] = (Vector3.Dot(areaA, shading[a]) < 0f ? -1f : 1f) * (areaB / lengthB - areaA / lengthA);
+                    if (basisLength > 1e-12f && targetLength > 1e-12f)
+                        result[a] = (Vector3.Dot(basisSum, shading[a]) < 0f ? -1f : 1f) * (targetSum / targetLength - basisSum / basisLength);
                 }
             return result;
         }
