@@ -207,8 +207,8 @@ namespace MikuGlider
                         throw new InvalidDataException("Missing pose driver.");
                     }
                     Quaternion rotation = driver.rotation;
-                    // This is the squared length; it must be within 0.001 of 1.
-                    float rotationLength =
+                    // It must be within 0.001 of 1.
+                    float rotationSqrLength =
                         rotation.x * rotation.x + rotation.y * rotation.y +
                         rotation.z * rotation.z + rotation.w * rotation.w;
                     // The radius must be in [1, 90], and innerRadius in [0, radius).
@@ -217,8 +217,8 @@ namespace MikuGlider
                         driver.radius < 1f || driver.radius > 90f ||
                         !Finite(driver.innerRadius) || driver.innerRadius < 0f ||
                         driver.innerRadius >= driver.radius ||
-                        !Finite(rotationLength) ||
-                        Mathf.Abs(rotationLength - 1f) > 0.001f)
+                        !Finite(rotationSqrLength) ||
+                        Mathf.Abs(rotationSqrLength - 1f) > 0.001f)
                     {
                         throw new InvalidDataException("Invalid pose driver.");
                     }
@@ -239,7 +239,7 @@ namespace MikuGlider
                         ? 0.35f
                         : 0.1f;
                     Quaternion anchorRotation = anchor.rotation;
-                    float anchorRotationLength =
+                    float anchorRotationSqrLength =
                         anchorRotation.x * anchorRotation.x +
                         anchorRotation.y * anchorRotation.y +
                         anchorRotation.z * anchorRotation.z +
@@ -251,8 +251,8 @@ namespace MikuGlider
                         !Finite(anchor.position.x) || !Finite(anchor.position.y) ||
                         !Finite(anchor.position.z) || !Finite(anchorPosition.x) ||
                         !Finite(anchorPosition.y) || !Finite(anchorPosition.z) ||
-                        !Finite(anchorRotationLength) ||
-                        Mathf.Abs(anchorRotationLength - 1f) > 0.001f ||
+                        !Finite(anchorRotationSqrLength) ||
+                        Mathf.Abs(anchorRotationSqrLength - 1f) > 0.001f ||
                         !Finite(anchor.innerDistance) || !Finite(anchor.outerDistance) ||
                         anchor.innerDistance <= 0f ||
                         anchor.outerDistance <= anchor.innerDistance ||
@@ -390,8 +390,8 @@ namespace MikuGlider
         /// </summary>
         private static bool ValidRotation(Quaternion q, bool absolute)
         {
-            float length = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
-            return Finite(length) && Mathf.Abs(length - 1f) <= 0.001f &&
+            float sqrLength = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
+            return Finite(sqrLength) && Mathf.Abs(sqrLength - 1f) <= 0.001f &&
                 (absolute || Quaternion.Angle(Quaternion.identity, q) <= 90f);
         }
 
