@@ -277,11 +277,11 @@ namespace MikuGlider {
                 for (int joint = 0; joint < 3; joint++) original[side, joint] = arms[side, joint].localRotation;
                 if (!preserveHandHeading && probes[side, 2] != null) {
                     Vector3 current = probes[side, 2].position - hand.position;
-                    Vector3 lowered = knees[0] != null && knees[1] != null
+                    Vector3 heading = knees[0] != null && knees[1] != null
                         ? (knees[0].position + knees[1].position) * .5f - hand.position : current;
-                    lowered = Vector3.ProjectOnPlane(lowered, Vector3.up).normalized;
-                    Vector3 start = hand.position + lowered * .06f * scale;
-                    Vector3 end = hand.position + lowered * current.magnitude;
+                    heading = Vector3.ProjectOnPlane(heading, Vector3.up).normalized;
+                    Vector3 start = hand.position + heading * .06f * scale;
+                    Vector3 end = hand.position + heading * current.magnitude;
                     float startHeight = SurfaceHeight(start, .015f * scale);
                     float endHeight = SurfaceHeight(end, .015f * scale);
                     Vector3 desired = end - start;
@@ -291,10 +291,10 @@ namespace MikuGlider {
                     if (desired.sqrMagnitude > 1e-6f) {
                         // Turns up to 75 degrees, reached only once seated is 0.7 or more and the
                         // probes are 6 cm or more under their target.
-                        float rotation = 75f * Mathf.SmoothStep(0f, 1f, seated / .7f)
+                        float maxDegrees = 75f * Mathf.SmoothStep(0f, 1f, seated / .7f)
                             * Mathf.SmoothStep(0f, 1f, Mathf.Max(0f, target) / (.06f * scale));
                         hand.rotation = Quaternion.RotateTowards(Quaternion.identity,
-                            Quaternion.FromToRotation(current, desired), rotation) * hand.rotation;
+                            Quaternion.FromToRotation(current, desired), maxDegrees) * hand.rotation;
                     }
                 }
                 float required = preserveHandHeading ? target : float.NegativeInfinity;
@@ -428,7 +428,7 @@ namespace MikuGlider {
             gridStep = Mathf.Max(.001f, Mathf.Max(interest.maxX - gridX, interest.maxZ - gridZ)
                 / (GridSize - 2));
             for (int i = 0; i < heightGrid.Length; i++) heightGrid[i] = float.NegativeInfinity;
-            float sampleY = gridStep * .5f;
+            float halfStep = gridStep * .5f;
             for (int face = 0; face < triangleBounds.Length; face++) {
                 int ia = triangles[face * 3], ib = triangles[face * 3 + 1], ic = triangles[face * 3 + 2];
                 Vector3 a = world[ia], b = world[ib], c = world[ic];
@@ -442,7 +442,7 @@ namespace MikuGlider {
                 // centre to a corner. The centre height plus slack therefore never lies under the
                 // triangle inside the cell, and the clamp to the highest vertex stops it from
                 // rising past the triangle.
-                float slack = sampleY * (Mathf.Abs(slopeX) + Mathf.Abs(slopeZ));
+                float slack = halfStep * (Mathf.Abs(slopeX) + Mathf.Abs(slopeZ));
                 float top = Mathf.Max(a.y, Mathf.Max(b.y, c.y));
                 // Conservative rasterization keeps edge samples, then the exact plane bounds them.
                 float winding = Mathf.Sign(denominator);
@@ -452,14 +452,14 @@ namespace MikuGlider {
                 int minRow = Mathf.Max(0, Mathf.FloorToInt((bound.minZ - gridZ) / gridStep)),
                     maxRow = Mathf.Min(GridSize - 1, Mathf.FloorToInt((bound.maxZ - gridZ) / gridStep));
                 if (minColumn > maxColumn || minRow > maxRow) continue;
-                RasterEdge ab2a = new RasterEdge(a, b, gridX, gridZ, gridStep, winding);
-                RasterEdge bc = new RasterEdge(b, c, gridX, gridZ, gridStep, winding);
-                RasterEdge ca = new RasterEdge(c, a, gridX, gridZ, gridStep, winding);
+                RasterEdge edgeAB = new RasterEdge(a, b, gridX, gridZ, gridStep, winding);
+                RasterEdge edgeBC = new RasterEdge(b, c, gridX, gridZ, gridStep, winding);
+                RasterEdge edgeCA = new RasterEdge(c, a, gridX, gridZ, gridStep, winding);
                 for (int row = minRow; row <= maxRow; row++) {
                     int left = minColumn, right = maxColumn;
-                    ab2a.Clip(row, ref left, ref right);
-                    bc.Clip(row, ref left, ref right);
-                    ca.Clip(row, ref left, ref right);
+                    edgeAB.Clip(row, ref left, ref right);
+                    edgeBC.Clip(row, ref left, ref right);
+                    edgeCA.Clip(row, ref left, ref right);
                     float z = gridZ - a.z + (row + .5f) * gridStep;
                     float x = gridX - a.x + (left + .5f) * gridStep;
                     float sample = a.y + slopeX * x + slopeZ * z + slack;
