@@ -385,24 +385,24 @@ namespace MikuGlider {
         }
 
         private void UpdatePose(Player player) {
-            PlayerAnimation.Key layer = null;
+            PlayerAnimation.Key key = null;
             if (animations != null && GliderEquipment.FindWingsuit(player)?.IsFlying != true) {
-                layer = player.Sliding ? animations.slide : !player.Grounded ? animations.jumpLoop :
+                key = player.Sliding ? animations.slide : !player.Grounded ? animations.jumpLoop :
                         PlayerInput.MoveInput().sqrMagnitude > 0.01f ? animations.run : animations.idle;
             }
-            if (layer?.clip == null) {
+            if (key?.clip == null) {
                 if (overlay is not null) overlay.Layer.StartFade(0f, 0.12f);
                 overlay = null; overlayKey = null;
                 return;
             }
             // The same key is already playing. Replaying it would restart the fade.
-            if (overlayKey == layer) return;
-            animator.PlayAdditive(layer, false);
-            overlay = animator.CreateState(layer);
+            if (overlayKey == key) return;
+            animator.PlayAdditive(key, false);
+            overlay = animator.CreateState(key);
             overlay.Layer.IsAdditive = false;
             // Fade time is at least 0.05 s even when the clip's fade duration is zero.
-            overlay.Layer.StartFade(1f, Mathf.Max(0.05f, layer.fadeDuration));
-            overlayKey = layer;
+            overlay.Layer.StartFade(1f, Mathf.Max(0.05f, key.fadeDuration));
+            overlayKey = key;
         }
     }
 
