@@ -436,7 +436,7 @@ static class SkinInstanceLookupPatch {
     static void Postfix(SkinInstance __instance,ref Upgrade __result){
         // Only fills in a missing native result. This fixed ID resolves to the mask; every other
         // ID is searched among the registered skins.
-        if(__result==null)__result=__instance.upgradeID==1296649537?
+        if(__result==null)__result=__instance.upgradeID==PorcelainMask.NumericId?
             MikuGliderPlugin.Mask?.Upgrade:MikuGliderPlugin.Runtime?.Skins.FindById(__instance.upgradeID)?.Upgrade;
     }
 }

@@ -82,7 +82,7 @@ namespace MikuGlider
                 {
                     using (Stream hairStream = resources.Open(
                                "Hair",
-                               4 * 1024 * 1024))
+                               HairResourceReader.MaximumBytes))
                     {
                         assets.Hair = HairResourceReader.Read(hairStream);
                     }
