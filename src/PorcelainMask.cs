@@ -47,29 +47,29 @@ namespace MikuGlider
                 UnityEngine.Object.DontDestroyOnLoad(templateOwner);
                 var hatPrefab = new GameObject("Porcelain Mask");
                 hatPrefab.transform.SetParent(templateOwner.transform, false);
-                var glider = new GameObject("Shell");
-                glider.transform.SetParent(hatPrefab.transform, false);
+                var shell = new GameObject("Shell");
+                shell.transform.SetParent(hatPrefab.transform, false);
                 var template = Global.Instance.GliderCharacter.ThirdPersonModel
                     .GetComponent<ThirdPersonRig>();
                 // Copies the layer of the glider's first skin renderer, so that rig must have at
                 // least one.
-                glider.layer = hatPrefab.layer
+                shell.layer = hatPrefab.layer
                     = template.SkinRenderers[0].gameObject.layer;
-                long resourceBytes = 0;
+                long totalPixels = 0;
                 var texture = TextureResourceReader.Read(
                     resources,
                     "porcelain-albedo",
                     "Albedo",
                     false,
-                    ref resourceBytes);
+                    ref totalPixels);
                 owned.Add(texture);
                 var material = SkinMaterialFactory.Create(texture, true);
                 owned.Add(material);
                 var materials = new List<Material> { material };
                 // LoadFits guarantees this key exists.
                 Mesh defaultGlider = mask.fits["Glider"];
-                glider.AddComponent<MeshFilter>().sharedMesh = defaultGlider;
-                glider.AddComponent<MeshRenderer>().SetSharedMaterials(materials);
+                shell.AddComponent<MeshFilter>().sharedMesh = defaultGlider;
+                shell.AddComponent<MeshRenderer>().SetSharedMaterials(materials);
                 mask.Hat = new EquippedHat(mask)
                 {
                     hatPrefab = hatPrefab,
@@ -82,7 +82,7 @@ namespace MikuGlider
                     "icon",
                     "Icon",
                     false,
-                    ref resourceBytes);
+                    ref totalPixels);
                 owned.Add(icon);
                 Sprite iconSprite = SkinFactory.CreateIcon(icon);
                 owned.Add(iconSprite);
@@ -100,7 +100,7 @@ namespace MikuGlider
                     mask.Upgrade,
                     Global.Instance,
                     MyPluginInfo.PLUGIN_GUID);
-                if (PlayerData.GetUpgradeFromID(upgradeId) != (Upgrade)mask.Upgrade)
+                if (PlayerData.GetUpgradeFromID(upgradeId) != mask.Upgrade)
                 {
                     throw new InvalidOperationException(
                         "The shared hat was not registered.");
