@@ -41,23 +41,23 @@ internal sealed class FirstPersonWristVisual : MonoBehaviour
             expected = null;
         var requestedTwist = definition != null
             ? definition.firstPersonWristTwistLength : 0f;
-        var active = renderer.GetComponent<FirstPersonWristVisual>();
+        var existing = renderer.GetComponent<FirstPersonWristVisual>();
         // The corrected mesh is reused only while the source mesh, twist length and bone binding
         // all still match.
-        if (active != null && active.original == expected && expected != null
-            && active.twistLength == requestedTwist && active.binding != null
-            && active.binding.Matches(renderer.bones))
+        if (existing != null && existing.original == expected && expected != null
+            && existing.twistLength == requestedTwist && existing.binding != null
+            && existing.binding.Matches(renderer.bones))
         {
-            renderer.sharedMesh = active.corrected;
-            active.enabled = true;
-            if (active.PoseOwner == null || !active.PoseOwner.UpdatesWrist)
-                active.UpdatePose();
+            renderer.sharedMesh = existing.corrected;
+            existing.enabled = true;
+            if (existing.PoseOwner == null || !existing.PoseOwner.UpdatesWrist)
+                existing.UpdatePose();
             return;
         }
-        if (active != null) active.Release();
+        if (existing != null) existing.Release();
         // After a release, nothing is built unless the renderer currently shows the expected mesh.
         if (expected == null || renderer.sharedMesh != expected) return;
-        var wrist = active
+        var wrist = existing
             ?? renderer.gameObject.AddComponent<FirstPersonWristVisual>();
         wrist.twistLength = requestedTwist;
         wrist.Initialize(renderer, expected);
@@ -185,14 +185,14 @@ internal sealed class FirstPersonWristVisual : MonoBehaviour
         var endRotation = palmMatrix.rotation;
         var twisted = twistLength > ForearmBlendLength;
         var twist = Quaternion.identity;
-        var roll = Quaternion.identity;
+        var swing = Quaternion.identity;
         if (twisted)
         {
             // Decompose the palm frame relative to the forearm so twist remains
             // constant along the forearm and swing is constant along the palm.
             var local = Quaternion.Inverse(startRotation) * endRotation;
             // Projecting the vector part onto axis and renormalizing yields the twist about the
-            // arm. roll is the remaining swing.
+            // arm. swing is the rest.
             var vectorPart = axis * Vector3.Dot(new Vector3(local.x, local.y, local.z), axis);
             var twistMagnitude = Mathf.Sqrt(
                 vectorPart.sqrMagnitude + local.w * local.w);
@@ -200,18 +200,17 @@ internal sealed class FirstPersonWristVisual : MonoBehaviour
             {
                 // q and -q are the same rotation. Forcing w non-negative picks the shorter twist,
                 // so the Slerp below does not turn the long way round.
-                var signedW = local.w < 0f ? -1f : 1f;
+                var sign = local.w < 0f ? -1f : 1f;
                 twist = new Quaternion(
-                    vectorPart.x * signedW / twistMagnitude,
-                    vectorPart.y * signedW / twistMagnitude,
-                    vectorPart.z * signedW / twistMagnitude,
-                    local.w * signedW / twistMagnitude);
+                    vectorPart.x * sign / twistMagnitude,
+                    vectorPart.y * sign / twistMagnitude,
+                    vectorPart.z * sign / twistMagnitude,
+                    local.w * sign / twistMagnitude);
             }
-            roll = local * Quaternion.Inverse(twist);
+            swing = local * Quaternion.Inverse(twist);
         }
         var sourceScale = originalBones[1].lossyScale;
-        var renderer = surface.transform;
-        var renderedScale = renderer.lossyScale;
+        var renderedScale = surface.transform.lossyScale;
         // Joints are children of the renderer. Dividing out its scale leaves them at the forearm's
         // world scale.
         var jointScale = new Vector3(
@@ -247,13 +246,13 @@ internal sealed class FirstPersonWristVisual : MonoBehaviour
                 // the curve.
                 if (distance < -ForearmBlendLength)
                     position = forearmMatrix.MultiplyPoint3x4(localRestPoint);
-                // rollT is 0 at -twistLength and 1 at the palm end, so the twist spreads along the
+                // twistT is 0 at -twistLength and 1 at the palm end, so the twist spreads along the
                 // whole forearm. With twistLength 0.2, the station at -0.09 gets 0.11/0.235, about
                 // 0.47.
-                var rollT = (distance + twistLength) / (twistLength + PalmBlendLength);
+                var twistT = (distance + twistLength) / (twistLength + PalmBlendLength);
                 rotationOffset = startRotation
-                    * Quaternion.Slerp(Quaternion.identity, roll, t)
-                    * Quaternion.Slerp(Quaternion.identity, twist, rollT);
+                    * Quaternion.Slerp(Quaternion.identity, swing, t)
+                    * Quaternion.Slerp(Quaternion.identity, twist, twistT);
             }
             var skinnedPosition = position + rotationOffset
                 * Vector3.Scale(restElbow - localRestPoint, sourceScale);
