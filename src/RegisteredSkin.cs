@@ -28,7 +28,7 @@ namespace MikuGlider
             Material utilityMaterial,
             Material deathFaceMaterial,
             Material deathCoatMaterial,
-            Material waistJoint)
+            Material waistJointMaterial)
         {
             Definition = definition;
             Upgrade = upgrade;
@@ -39,9 +39,9 @@ namespace MikuGlider
             // The coat death material is optional, so the array holds 3 or 4 entries, always with
             // the utility material first and the waist joint last.
             DeathTorsoMaterials = deathCoatMaterial == null
-                ? new[] { utilityMaterial, deathFaceMaterial, waistJoint }
-                : new[] { utilityMaterial, deathFaceMaterial, deathCoatMaterial, waistJoint };
-            DeathLegMaterials = new[] { utilityMaterial, waistJoint };
+                ? new[] { utilityMaterial, deathFaceMaterial, waistJointMaterial }
+                : new[] { utilityMaterial, deathFaceMaterial, deathCoatMaterial, waistJointMaterial };
+            DeathLegMaterials = new[] { utilityMaterial, waistJointMaterial };
         }
 
         internal bool OwnsBody(Mesh mesh)

@@ -70,8 +70,8 @@ sealed class SkinAppearanceController
             // Only non-mask skin upgrades with a hat property that has a live instance count as a
             // hat. The mask alone keeps the hatless body.
             if (upgrade is not SkinUpgrade || ReferenceEquals(upgrade, MikuGliderPlugin.Mask?.Upgrade) ||
-                !SkinUpgrade.GetHat(player.Character, player, upgrade, out SkinUpgradeProperty_Hat hats) ||
-                hats.GetInstance(player, out var _, out int _, false) == null) continue;
+                !SkinUpgrade.GetHat(player.Character, player, upgrade, out SkinUpgradeProperty_Hat hat) ||
+                hat.GetInstance(player, out var _, out int _, false) == null) continue;
             hatFound = true;
         }
         // The body is swapped only while this skin's own upgrade is among the active skins.
@@ -152,8 +152,8 @@ sealed class SkinAppearanceController
         SkinnedMeshRenderer renderer = FindPreviewBody(menu);
         if (renderer == null) return;
         // As in RefreshPreview, the renderer returned always has a registered body.
-        Mesh vanilla = skins.FindByBody(renderer.sharedMesh).Body;
-        if (!ReferenceEquals(renderer.sharedMesh, vanilla)) renderer.sharedMesh = vanilla;
+        Mesh body = skins.FindByBody(renderer.sharedMesh).Body;
+        if (!ReferenceEquals(renderer.sharedMesh, body)) renderer.sharedMesh = body;
     }
 
     internal void EnsureRigVisuals(ThirdPersonRig rig, Pigeon.Movement.Player player)

@@ -14,9 +14,9 @@ internal static class SkinFactory {
 		GliderRenderers renderers = GliderRenderers.Read(character);
 
 		Mesh body = assets.GetMesh("body");
-		Mesh hat = assets.GetMesh("body-hat");
+		Mesh bodyWithHat = assets.GetMesh("body-hat");
 		SkinMeshValidator.ValidateSkinned(body, renderers.Body);
-		SkinMeshValidator.ValidateSkinned(hat, renderers.Body);
+		SkinMeshValidator.ValidateSkinned(bodyWithHat, renderers.Body);
 		SkinMeshValidator.ValidateSkinned(assets.GetMesh("arm-left"), renderers.LeftArm);
 		SkinMeshValidator.ValidateSkinned(assets.GetMesh("arm-right"), renderers.RightArm);
 		// The skirt uses the body skeleton but must have exactly one submesh, not the body's
@@ -48,7 +48,7 @@ internal static class SkinFactory {
 			icon = SkinFactory.CreateIcon(assets.GetTexture("icon"));
 			UpgradeProperty[] properties = CreateProperties(assets, renderers);
 			upgrade = SkinFactory.CreateUpgrade(definition.Key, definition.NumericId, definition.DisplayName, definition.Rarity, icon, properties);
-			return new RegisteredSkin(definition, upgrade, assets, body, hat, bodyMaterial, headMaterial, coatMaterial, jointMaterial);
+			return new RegisteredSkin(definition, upgrade, assets, body, bodyWithHat, bodyMaterial, headMaterial, coatMaterial, jointMaterial);
 		} catch {
 			UnityEngine.Object.Destroy(upgrade);
 			UnityEngine.Object.Destroy(icon);

@@ -21,7 +21,7 @@ internal sealed class SkinInventory {
 	private readonly ConditionalWeakTable<PlayerData, ProfileProgress> profiles = new();
 	private Character? character;
 	private SkinUpgrade? sharedHat;
-	private IUpgradable? hatInventory;
+	private IUpgradable? hatOwner;
 
 	internal SkinInventory(SkinRegistry skins, ManualLogSource logger, Func<DateTime>? utcNow = null) {
 		this.skins = skins;
@@ -33,7 +33,7 @@ internal sealed class SkinInventory {
 
 	internal void SetSharedHat(SkinUpgrade? hat, IUpgradable? owner) {
 		sharedHat = hat;
-		hatInventory = owner;
+		hatOwner = owner;
 	}
 
 	internal void GrantForLoadedProfile() {
@@ -48,7 +48,7 @@ internal sealed class SkinInventory {
 			// pass repeats.
 			if (character != null) GrantIfMissing(skin.Definition.NumericId, skin.Definition.DisplayName, skin.Upgrade, character, progress);
 		}
-		if (sharedHat != null) GrantIfMissing(sharedHat.NumberID, sharedHat.Name, sharedHat, hatInventory!, progress);
+		if (sharedHat != null) GrantIfMissing(sharedHat.NumberID, sharedHat.Name, sharedHat, hatOwner!, progress);
 		if (progress.SavePending) {
 			try {
 				PlayerData.SaveData(false);

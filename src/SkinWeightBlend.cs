@@ -69,10 +69,10 @@ namespace MikuGlider
             int first,
             int second,
             int third,
-            ref float amount)
+            ref float replaced)
         {
             if (bone == first || bone == second || bone == third)
-                amount += weight;
+                replaced += weight;
             else if (weight > 0f)
                 Add(bone, weight);
         }

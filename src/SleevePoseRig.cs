@@ -59,11 +59,11 @@ namespace MikuGlider
                     if (Mathf.Sign(vertices[v].x) != Mathf.Sign(wristBind.x)) continue;
                     float along = Vector3.Dot(vertices[v] - starts[side], axes[side]);
                     if (along <= 0f || along >= 0.28f) continue;
-                    // Along 0.14 gives station 5.5, nearest 5, fraction 0.5. Capping at Stations -
+                    // Along 0.14 gives station 5.5, lower 5, fraction 0.5. Capping at Stations -
                     // 2 keeps a following station in range.
                     float station = along / 0.28f * (Stations - 1);
-                    int nearest = Mathf.Min(Stations - 2, Mathf.FloorToInt(station)), joint = first + nearest;
-                    float fraction = station - nearest;
+                    int lower = Mathf.Min(Stations - 2, Mathf.FloorToInt(station)), joint = first + lower;
+                    float fraction = station - lower;
                     weights[v] = BendWeights(weights[v], elbows[side], wrist, joint, fraction);
                 }
             }
