@@ -41,8 +41,7 @@ namespace MikuGlider
                     {
                         throw new InvalidDataException("Duplicate embedded mesh: " + name);
                     }
-                    MeshData mesh = ReadMesh(reader, name, ref totalVertices, ref totalIndices);
-                    meshes.Add(mesh);
+                    meshes.Add(ReadMesh(reader, name, ref totalVertices, ref totalIndices));
                 }
                 reader.RequireEnd();
                 return meshes;
@@ -69,9 +68,9 @@ namespace MikuGlider
             // indices 16) and 4 per submesh index count. For example, 2 bind poses, 1000 vertices
             // and 1 submesh need 128 + 64000 + 4 = 64132 bytes.
             reader.RequireRemaining(
-                (long)bindPoseCount * 64L +
-                (long)vertexCount * 64L +
-                (long)submeshCount * 4L);
+                bindPoseCount * 64L +
+                vertexCount * 64L +
+                submeshCount * 4L);
 
             Matrix4x4[] bindPoses = new Matrix4x4[bindPoseCount];
             for (int i = 0; i < bindPoses.Length; i++)

@@ -28,7 +28,7 @@ namespace MikuGlider
                 int keys = reader.ReadCount(2, 1024, "seated key count");
                 // Size check before allocating: 4 bytes of time plus 16 per bone rotation, e.g. 10
                 // keys of 3 bones need 520 bytes.
-                reader.RequireRemaining((long)keys * (4L + 16L * boneCount));
+                reader.RequireRemaining(keys * (4L + 16L * boneCount));
                 times = new float[keys]; rotations = new Quaternion[keys, boneCount];
                 for (int key = 0; key < keys; key++)
                 {
