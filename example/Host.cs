@@ -1,5 +1,5 @@
 // The host around the plug-in: BepInEx's part (config folder, the plug-in's GameObject, frames, unload) and the game's
-// part (world, upgrades, profile, players, menu, camera keys, mission, death), one method per step of issue 9.
+// part (world, upgrades, profile, players, menu, camera keys, mission, death), one method per step.
 // Each step records, per job, what the plug-in produced, read back from the objects and the log.
 using System;
 using System.Collections.Generic;

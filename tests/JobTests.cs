@@ -1,4 +1,4 @@
-// One test per job of issue 9, through the example's host: its world, its steps in its order (run once, lazily), and
+// One test per job, through the example's host: its world, its steps in its order (run once, lazily), and
 // what each step read back from the objects and the log.
 using System;
 using System.Collections.Generic;
